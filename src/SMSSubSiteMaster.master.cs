@@ -140,7 +140,7 @@ public partial class SMSSubSiteMaster : System.Web.UI.MasterPage
                     {
                         HtmlGenericControl Li11 = new HtmlGenericControl("li");
                         tabs1.Controls.Add(Li11);
-                        tabs1.Attributes.Add("style", "border: 1px solid #999999;background-color: #F0F0F0;box-shadow: 0px 0px 8px #999999; -moz-box-shadow: 0px 0px 10px #999999;-webkit-box-shadow: 0px 0px 10px #999999;border: 1px solid #D9D9D9;border-radius: 15px;");
+                        tabs1.Attributes.Add("style", "background-color: #F0F0F0;box-shadow: 0px 0px 8px #999999; -moz-box-shadow: 0px 0px 10px #999999;-webkit-box-shadow: 0px 0px 10px #999999;border: 1px solid #D9D9D9;border-radius: 15px;");
                         HtmlGenericControl anchor = new HtmlGenericControl("a");
                         // Every menu link opens in a new browser tab.
                         anchor.Attributes.Add("target", "_blank");
@@ -162,7 +162,7 @@ public partial class SMSSubSiteMaster : System.Web.UI.MasterPage
                     {
                         HtmlGenericControl Li11 = new HtmlGenericControl("li");
                         tabs2.Controls.Add(Li11);
-                        tabs2.Attributes.Add("style", "border: 1px solid #999999;background-color: #F0F0F0;box-shadow: 0px 0px 8px #999999; -moz-box-shadow: 0px 0px 10px #999999;-webkit-box-shadow: 0px 0px 10px #999999;border: 1px solid #D9D9D9;border-radius: 15px;");
+                        tabs2.Attributes.Add("style", "background-color: #F0F0F0;box-shadow: 0px 0px 8px #999999; -moz-box-shadow: 0px 0px 10px #999999;-webkit-box-shadow: 0px 0px 10px #999999;border: 1px solid #D9D9D9;border-radius: 15px;");
                         HtmlGenericControl anchor = new HtmlGenericControl("a");
                         anchor.Attributes.Add("target", "_blank");
                         anchor.Attributes.Add("href", Convert.ToString(dv[row]["PageName"]));
@@ -183,7 +183,7 @@ public partial class SMSSubSiteMaster : System.Web.UI.MasterPage
                     {
                         HtmlGenericControl Li11 = new HtmlGenericControl("li");
                         tabs3.Controls.Add(Li11);
-                        tabs3.Attributes.Add("style", "border: 1px solid #999999;background-color: #F0F0F0;box-shadow: 0px 0px 8px #999999; -moz-box-shadow: 0px 0px 10px #999999;-webkit-box-shadow: 0px 0px 10px #999999;border: 1px solid #D9D9D9;border-radius: 15px;");
+                        tabs3.Attributes.Add("style", "background-color: #F0F0F0;box-shadow: 0px 0px 8px #999999; -moz-box-shadow: 0px 0px 10px #999999;-webkit-box-shadow: 0px 0px 10px #999999;border: 1px solid #D9D9D9;border-radius: 15px;");
                         HtmlGenericControl anchor = new HtmlGenericControl("a");
                         anchor.Attributes.Add("target", "_blank");
                         anchor.Attributes.Add("href", Convert.ToString(dv[row]["PageName"]));
@@ -204,7 +204,7 @@ public partial class SMSSubSiteMaster : System.Web.UI.MasterPage
                     {
                         HtmlGenericControl Li11 = new HtmlGenericControl("li");
                         tabs4.Controls.Add(Li11);
-                        tabs4.Attributes.Add("style", "border: 1px solid #999999;background-color: #F0F0F0;box-shadow: 0px 0px 8px #999999; -moz-box-shadow: 0px 0px 10px #999999;-webkit-box-shadow: 0px 0px 10px #999999;border: 1px solid #D9D9D9;border-radius: 15px;");
+                        tabs4.Attributes.Add("style", "background-color: #F0F0F0;box-shadow: 0px 0px 8px #999999; -moz-box-shadow: 0px 0px 10px #999999;-webkit-box-shadow: 0px 0px 10px #999999;border: 1px solid #D9D9D9;border-radius: 15px;");
                         HtmlGenericControl anchor = new HtmlGenericControl("a");
                         anchor.Attributes.Add("target", "_blank");
                         anchor.Attributes.Add("href", Convert.ToString(dv[row]["PageName"]));
@@ -321,6 +321,6 @@ color:lightyellow;
         FormsAuthentication.SignOut();
         // Passing false lets the request finish normally instead of aborting the thread at the
         // redirect.
-        Response.Redirect("~/default.aspx", false);
+        Response.Redirect("~/Default.aspx", false);
     }
 } /*class ends*/

@@ -1,0 +1,11 @@
+insert into collinfo values (13, 'Sample College of Arts and Science', 'Sample Group of Institutions');
+insert into New_InsSettings values ('UseCommonCollegeCode', '0', 1);
+insert into user_color values (1, 13, '#3366cc');
+insert into staffmaster values ('S001', 'Anitha R');
+insert into stafftrans values ('S001', 'D01', 'DEP1', 1);
+insert into desig_master values ('D01', 'Assistant Professor', 13);
+insert into Department values ('DEP1', 'CSE');
+insert into usermaster values (1, 'Anitha R', 13, '12;15', 'S001');
+insert into usermaster values (2, 'Office Admin', 13, '0', '');
+insert into security_user_right (group_code, rights_code) values (12, 90003), (12, 90001), (12, 90004), (12, 90005), (12, 90002), (15, 90006);
+insert into security_user_right (user_code, rights_code) values (2, 90001), (2, 90002);

@@ -1,0 +1,11 @@
+create table collinfo (college_code int, collname varchar(100), com_name varchar(100));
+create table New_InsSettings (LinkName varchar(50), LinkValue varchar(50), user_code int);
+create table user_color (user_code int, college_code int, Farvour_color varchar(20));
+create table stafftrans (staff_code varchar(20), desig_code varchar(20), dept_code varchar(20), latestrec int);
+create table desig_master (desig_code varchar(20), desig_name varchar(100), collegecode int);
+create table staffmaster (staff_code varchar(20), staff_name varchar(100));
+create table Department (Dept_code varchar(20), dept_acronym varchar(20));
+create table usermaster (user_code int, full_name varchar(100), college_code int, group_code varchar(20), staff_code varchar(20));
+create table Security_Rights_Details (ModuleName varchar(20), HeaderName varchar(20), Rights_Code int, ReportId varchar(20), ReportName varchar(100), PageName varchar(100), HelpURL varchar(100), PagePriority int, HeaderPriority int);
+create table security_user_right (group_code int, user_code int, rights_code int);
+create table UserEntry (Entry_Code varchar(60), user_code int, login_time datetime, logout_time datetime);
