@@ -9,3 +9,4 @@ create table usermaster (user_code int, full_name varchar(100), college_code int
 create table Security_Rights_Details (ModuleName varchar(20), HeaderName varchar(20), Rights_Code int, ReportId varchar(20), ReportName varchar(100), PageName varchar(100), HelpURL varchar(100), PagePriority int, HeaderPriority int);
 create table security_user_right (group_code int, user_code int, rights_code int);
 create table UserEntry (Entry_Code varchar(60), user_code int, login_time datetime, logout_time datetime);
+create table StaffPhoto (staff_code varchar(20), photo image);

@@ -96,6 +96,18 @@ def test_staff_details():
     assert other.text("lbslstaffname") == "Office Admin"
 
 
+def test_staff_photo():
+    staff = Browser()
+    staff.sign_in("1")
+    src = re.search(r'<img id="ctl00_img_stfphoto" src="([^"]*)"', staff.page).group(1)
+    with staff.opener.open(URL + src) as resp:
+        assert resp.headers["Content-Type"].startswith("image/")
+        assert resp.read() == db("select photo from StaffPhoto where staff_code='S001'")[0][0]
+    with pytest.raises(urllib.error.HTTPError) as missing:
+        staff.opener.open(URL + "Handler/staffphoto.ashx?staff_code=S999")
+    assert missing.value.code == 404
+
+
 def test_registration_writes_each_page_once_with_build_table_values():
     db("insert into Security_Rights_Details values ('Old', 'Old', 90002, 'X', 'Old report', 'old.aspx', 'x', 9, 9)")
     browser = Browser()
