@@ -9,4 +9,4 @@ insert into usermaster values (1, 'Anitha R', 13, '12;15', 'S001');
 insert into usermaster values (2, 'Office Admin', 13, '0', '');
 insert into security_user_right (group_code, rights_code) values (12, 90003), (12, 90001), (12, 90004), (12, 90005), (12, 90002), (15, 90006);
 insert into security_user_right (user_code, rights_code) values (2, 90001), (2, 90002);
-insert into StaffPhoto values ('S001', X'89504e470d0a1a0a0000000d494844520000001000000010080200000090916836000000164944415478da63304e3b43126218d530aa61f86a0000320e651099e2c2000000000049454e44ae426082');
+insert into StaffPhoto values ('S001', X'89504e470d0a1a0a0000000d494844520000001000000010080200000090916836000000164944415478da63f870621a49886154c3a886e1ab010002084e1fc2ce3ace0000000049454e44ae426082');
