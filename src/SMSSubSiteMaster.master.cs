@@ -15,7 +15,7 @@ public partial class SMSSubSiteMaster : System.Web.UI.MasterPage
 {
     DAccess2 da = new DAccess2();
     string sql = string.Empty;
-    static string grouporusercode = string.Empty;
+    string grouporusercode = string.Empty;
     protected void Page_Load(object sender, EventArgs e)
     {
         // Response.Redirect with its default arguments ends the response, so nothing below runs

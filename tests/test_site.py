@@ -1,6 +1,7 @@
 """Drives the site started by start.sh, over HTTP, on a database of the tests' own."""
 import http.cookiejar, os, re, signal, sqlite3, subprocess, time, urllib.error, urllib.parse, urllib.request
 import pytest
+from concurrent.futures import ThreadPoolExecutor
 
 ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
 URL = "http://127.0.0.1:8080/"
@@ -156,3 +157,21 @@ def test_sign_out():
     assert ".ASPXAUTH" not in [cookie.name for cookie in browser.cookies]
     browser.open("SMSHome.aspx")
     assert browser.url == URL + "Default.aspx"
+
+
+def test_users_loading_pages_at_the_same_time_get_their_own_menus():
+    browsers = [(Browser(), user) for user in "12" * 4]
+
+    def together(job):
+        with ThreadPoolExecutor(len(browsers)) as pool:
+            return list(pool.map(job, browsers))
+
+    def menus(pair):
+        browser, user = pair
+        seen = set()
+        for _ in range(5):
+            browser.open("SMSHome.aspx")
+            seen.add((user, len(browser.links("tabs1"))))
+        return seen
+    together(lambda pair: pair[0].sign_in(pair[1]))
+    assert set().union(*together(menus)) == {("1", 4), ("2", 1)}
