@@ -6,7 +6,7 @@ create table desig_master (desig_code varchar(20), desig_name varchar(100), coll
 create table staffmaster (staff_code varchar(20), staff_name varchar(100));
 create table Department (Dept_code varchar(20), dept_acronym varchar(20));
 create table usermaster (user_code int, full_name varchar(100), college_code int, group_code varchar(20), staff_code varchar(20));
-create table Security_Rights_Details (ModuleName varchar(20), HeaderName varchar(20), Rights_Code int, ReportId varchar(20), ReportName varchar(100), PageName varchar(100), HelpURL varchar(100), PagePriority int, HeaderPriority int);
+create table Security_Rights_Details (ModuleName varchar(20), HeaderName varchar(20), Rights_Code int primary key, ReportId varchar(20), ReportName varchar(100), PageName varchar(100), HelpURL varchar(100), PagePriority int, HeaderPriority int);
 create table security_user_right (group_code int, user_code int, rights_code int);
 create table UserEntry (Entry_Code varchar(60), user_code int, login_time datetime, logout_time datetime);
 create table StaffPhoto (staff_code varchar(20), photo image);

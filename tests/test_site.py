@@ -159,7 +159,7 @@ def test_sign_out():
     assert browser.url == URL + "Default.aspx"
 
 
-def test_users_loading_pages_at_the_same_time_get_their_own_menus():
+def test_users_loading_pages_at_the_same_time_get_one_registration_and_their_own_menus():
     browsers = [(Browser(), user) for user in "12" * 4]
 
     def together(job):
@@ -174,4 +174,8 @@ def test_users_loading_pages_at_the_same_time_get_their_own_menus():
             seen.add((user, len(browser.links("tabs1"))))
         return seen
     together(lambda pair: pair[0].sign_in(pair[1]))
+    for _ in range(30):
+        db("delete from Security_Rights_Details")
+        together(lambda pair: pair[0].open("SMSHome.aspx"))
+        assert db("select count(*), count(distinct Rights_Code) from Security_Rights_Details") == [(5, 5)]
     assert set().union(*together(menus)) == {("1", 4), ("2", 1)}
