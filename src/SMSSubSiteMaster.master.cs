@@ -30,7 +30,7 @@ public partial class SMSSubSiteMaster : System.Web.UI.MasterPage
         if (groupcode.Contains(";"))
         {
             string[] Group_Sep = groupcode.Split(';');
-            groupcode = Convert.ToString(Group_Sep[0]);
+            groupcode = Group_Sep[0];
         }
         // This test uses the raw session value, not the trimmed first code. "", "0" and "-1" mean
         // no group, so rights are then looked up by user code instead.
@@ -87,7 +87,7 @@ public partial class SMSSubSiteMaster : System.Web.UI.MasterPage
                 if (designation != "" && designation != null)
                 {
                     string desig = "";
-                    sql = "select dm.desig_name from desig_master dm where dm.desig_code='" + designation.ToString() + "' and collegecode=" + this.Session["collegecode"].ToString() + "";
+                    sql = "select dm.desig_name from desig_master dm where dm.desig_code='" + designation + "' and collegecode=" + this.Session["collegecode"].ToString() + "";
                     desig = da.GetFunction(sql);
                     string sname = "";
                     sql = "select staff_name from staffmaster where staff_code='" + this.Session["staff_code"] + "'";
@@ -95,9 +95,9 @@ public partial class SMSSubSiteMaster : System.Web.UI.MasterPage
                     string dept = "";
                     sql = "select dt.dept_acronym from Department dt,stafftrans st where dt.Dept_code=st.dept_code and staff_code='" + this.Session["staff_code"] + "' and latestrec=1";
                     dept = da.GetFunction(sql);
-                    lbslstaffname.Text = Convert.ToString(sname);
-                    lbldesignation.Text = Convert.ToString(desig);
-                    lbldept.Text = Convert.ToString(dept);
+                    lbslstaffname.Text = sname;
+                    lbldesignation.Text = desig;
+                    lbldept.Text = dept;
                 }
             }
             else
@@ -105,7 +105,7 @@ public partial class SMSSubSiteMaster : System.Web.UI.MasterPage
                 string username = "";
                 sql = "select full_name from usermaster where user_code='" + this.Session["UserCode"] + "'";
                 username = da.GetFunction(sql);
-                lbslstaffname.Text = Convert.ToString(username);
+                lbslstaffname.Text = username;
             }
         }
         try
@@ -114,7 +114,6 @@ public partial class SMSSubSiteMaster : System.Web.UI.MasterPage
             // new entry in BuildTable shows up on the same request.
             EntryCheck();
             DataSet ds = new DataSet();
-            DataTable dt = new DataTable();
             DataView dv = new DataView();
             string q = string.Empty;
             // The two statements run as one batch and return two tables. Table 0 holds the
@@ -297,7 +296,7 @@ color:lightyellow;
                 // The priorities are written as quoted strings, e.g. '1'. SQL Server converts them
                 // if the columns are numeric.
                 sb.Append("IF Exists (select Rights_Code from Security_Rights_Details where  Rights_Code ='" + rightscode + "') Update Security_Rights_Details set ModuleName ='" + Convert.ToString(dt.Rows[row]["Module"]) + "',HeaderName='" + Convert.ToString(dt.Rows[row]["Header"]) + "' ,ReportId='" + Convert.ToString(dt.Rows[row]["ReportId"]) + "' ,ReportName='" + Convert.ToString(dt.Rows[row]["ReportName"]) + "' ,PageName='" + Convert.ToString(dt.Rows[row]["PageName"]) + "' ,HelpURL='" + Convert.ToString(dt.Rows[row]["HelpPage"]) + "' ,PagePriority='" + Convert.ToString(dt.Rows[row]["PagePriority"]) + "' ,HeaderPriority='" + Convert.ToString(dt.Rows[row]["HeaderPriority"]) + "' where Rights_Code ='" + rightscode + "' ELSE insert into Security_Rights_Details (ModuleName ,HeaderName ,Rights_Code ,ReportId ,ReportName ,PageName ,HelpURL ,PagePriority ,HeaderPriority ) values ('" + Convert.ToString(dt.Rows[row]["Module"]) + "','" + Convert.ToString(dt.Rows[row]["Header"]) + "','" + rightscode + "','" + Convert.ToString(dt.Rows[row]["ReportId"]) + "','" + Convert.ToString(dt.Rows[row]["ReportName"]) + "','" + Convert.ToString(dt.Rows[row]["PageName"]) + "','" + Convert.ToString(dt.Rows[row]["HelpPage"]) + "','" + Convert.ToString(dt.Rows[row]["PagePriority"]) + "','" + Convert.ToString(dt.Rows[row]["HeaderPriority"]) + "')");
-                int ts = da.update_method_wo_parameter(sb.ToString(), "Text");
+                da.update_method_wo_parameter(sb.ToString(), "Text");
             }
         }
         catch { }
