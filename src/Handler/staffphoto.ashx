@@ -16,7 +16,7 @@ public class staffphoto : IHttpHandler
         using (SqlConnection con = DAccess2.Connection())
         {
             SqlCommand cmd = new SqlCommand("select photo from StaffPhoto where staff_code=@staff_code", con);
-            cmd.Parameters.AddWithValue("@staff_code", Convert.ToString(context.Request.QueryString["staff_code"]));
+            cmd.Parameters.AddWithValue("@staff_code", context.Request.QueryString["staff_code"]);
             con.Open();
             byte[] photo = cmd.ExecuteScalar() as byte[];
             if (photo == null)
